@@ -1,0 +1,16 @@
+using Microsoft.Phone.Controls;
+
+namespace VallaVex.Social.Views
+{
+    public partial class FlickrShareView : PhoneApplicationPage
+    {
+        public FlickrShareView()
+        {
+            var viewModel = new FlickrShareViewModel();
+            DataContext = viewModel;
+            InitializeComponent();
+            // The browser field exists only after InitializeComponent, so it is handed over here.
+            viewModel.WebBrowser = webBrowser;
+        }
+    }
+}
