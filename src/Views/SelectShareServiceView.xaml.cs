@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using VallaVex.Social;
-using VallaVex.Social.ViewModel;
 using Microsoft.Phone.Controls;
 using VallaVex.Social.Views;
 

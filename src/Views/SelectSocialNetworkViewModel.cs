@@ -7,6 +7,18 @@ namespace VallaVex.Social.Views
 {
     public class SelectShareServiceViewModel : UserViewModel
     {
+        public SelectShareServiceViewModel()
+            : base(SocialResources.SelectShareServiceView_Title)
+        {
+            acceptCommand = new DelegateCommand<SocialNetworkType>(UseSocialNetworkCommand);
+            SocialNetworks = new ObservableCollection<SocialNetwork>
+            {
+                new SocialNetwork(SocialNetworkType.Twitter, () => "Twitter"),
+                new SocialNetwork(SocialNetworkType.Facebook, () => "Facebook"),
+                new SocialNetwork(SocialNetworkType.Flickr, () => "Flickr")
+            };
+        }
+
         ObservableCollection<SocialNetwork> socialNetworks;
 
         public IEnumerable<SocialNetwork> SocialNetworks
