@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Phone.Controls;
 
@@ -12,6 +13,13 @@ namespace VallaVex.Social.Views
             InitializeComponent();
             // This must run after InitializeComponent, since the field is created there.
             viewModel.WebBrowser = webBrowser;
+            viewModel.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == "VisualState")
+                {
+                    VisualStateManager.GoToState(this, viewModel.VisualState, true);
+                }
+            };
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Windows;
 using Microsoft.Phone.Controls;
 
 namespace VallaVex.Social.Views
@@ -11,6 +12,13 @@ namespace VallaVex.Social.Views
             InitializeComponent();
             // The browser field exists only after InitializeComponent, so it is handed over here.
             viewModel.WebBrowser = webBrowser;
+            viewModel.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == "VisualState")
+                {
+                    VisualStateManager.GoToState(this, viewModel.VisualState, true);
+                }
+            };
         }
     }
 }

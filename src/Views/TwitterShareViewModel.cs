@@ -243,7 +243,12 @@ namespace VallaVex.Social.Views
         {
             try
             {
-                webRequest = (HttpWebRequest)WebRequest.Create(@"https://twitpic.com/api/uploadAndPost");
+                string uploadUrl;
+                if (!Dependency.TryResolve(out uploadUrl, "TwitpicUploadUrl"))
+                {
+                    uploadUrl = @"https://twitpic.com/api/uploadAndPost";
+                }
+                webRequest = (HttpWebRequest)WebRequest.Create(uploadUrl);
                 webRequest.ContentType = @"application/x-www-form-urlencoded";
                 webRequest.Method = @"POST";
                 webRequest.BeginGetRequestStream(GetRequestStreamCallback, webRequest);
