@@ -15,10 +15,7 @@ namespace FlickrNet
 {
     public enum AuthLevel
     {
-        None,
-        Read,
-        Write,
-        Delete
+        Write
     }
 
     public enum ContentType

@@ -110,8 +110,9 @@ namespace ShareServer
                     }
                     else if (Signed(query) && frobTokens.ContainsKey(query["frob"]))
                     {
-                        frobTokens[query["frob"]] = Guid.NewGuid().ToString("N");
-                        flickrTokens.Add(frobTokens[query["frob"]]);
+                        var flickrToken = Guid.NewGuid().ToString("N");
+                        frobTokens[query["frob"]] = flickrToken;
+                        flickrTokens.Add(flickrToken);
                         response.Redirect("http://www.flickr.com/services/auth/");
                     }
                     else

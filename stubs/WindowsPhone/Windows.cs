@@ -98,8 +98,7 @@ namespace System.Windows
 
     public enum MessageBoxButton
     {
-        OK,
-        OKCancel
+        OK
     }
 
     public static class MessageBox
