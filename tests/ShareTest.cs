@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.IsolatedStorage;
 using System.Windows;
 using System.Windows.Controls;
 using VallaVex.Social.Example;
@@ -40,6 +41,7 @@ namespace VallaVex.Social.Tests
             var path = Path.Combine(Folder, "photo.jpg");
             File.WriteAllBytes(path, Image);
             Environment.SetEnvironmentVariable("SHARE_SERVER", Server);
+            IsolatedStorageSettings.ApplicationSettings.Clear();
             Frame = Program.Start(path, TextWriter.Null);
         }
 

@@ -192,7 +192,8 @@ namespace VallaVex.Social.Views
             data["source"] = mediaObject;
 
 
-            // The handler is added for each post and is removed only in CancelWebRequest.
+            // The handler an earlier post added is removed first, so each post completes once.
+            facebookClient.PostCompleted -= UploadComplete;
             facebookClient.PostCompleted += UploadComplete;
             facebookClient.PostAsync("/me/photos", data, null);
         }
@@ -207,10 +208,11 @@ namespace VallaVex.Social.Views
             // callbacks are run through the UI dispatcher.
             System.Windows.Deployment.Current.Dispatcher.BeginInvoke(() =>
                                       {
-                                          // Success is judged only by "id" appearing in the result
-                                          // text. On failure the method returns before Complete,
-                                          // so the page stays open for another try.
-                                          if (results.ToString().Contains("id"))
+                                          RefreshCommands();
+                                          // Success is judged only by an "id" key appearing in the
+                                          // result text. On failure the method returns before
+                                          // Complete, so the page stays open for another try.
+                                          if (results.ToString().Contains("\"id\""))
                                           {
                                               MessageService.ShowMessage("Upload successful.");
                                           }

@@ -47,6 +47,11 @@ namespace VallaVex.Social.Views
 
         void HandleNavigatedTo(object sender, System.EventArgs e)
         {
+            if (!RequiresAuthentication)
+            {
+                VisualState = "ShowImage";
+                return;
+            }
             VisualState = "HideImage";
             Busy = true;
             LoginToFlickr(webBrowser);
@@ -208,6 +213,9 @@ namespace VallaVex.Social.Views
                     }
                     catch(Exception){}
                 }
+                Uploading = false;
+                Busy = false;
+                RefreshCommands();
                 if (r.HasError)
                 {
                     MessageService.ShowError(r.Error.Message, "Upload Failed");

@@ -44,7 +44,7 @@ namespace VallaVex.Social.Views
 
         void TwitterShareViewModel_ValidationComplete(object sender, ValidationCompleteEventArgs e)
         {
-            if ((!canSubmit && e.Errors == null) || !e.Errors.Any())
+            if ((!canSubmit && e.Errors == null) || (e.Errors != null && !e.Errors.Any()))
             {
                 canSubmit = true;
                 RefreshCommands();
@@ -257,6 +257,7 @@ namespace VallaVex.Social.Views
             {
                 Busy = false;
                 Uploading = false;
+                RefreshCommands();
                 MessageService.ShowError(String.Format(SocialResources.Common_UnableToUploadImage_Format1, exception.Message));
             }
         }
@@ -314,6 +315,7 @@ namespace VallaVex.Social.Views
             {
                 Busy = false;
                 Uploading = false;
+                RefreshCommands();
                 MessageService.ShowError(String.Format(SocialResources.Common_UnableToUploadImage_Format1, exception.Message));
             }
         }
@@ -334,6 +336,7 @@ namespace VallaVex.Social.Views
         {
             Uploading = false;
             Busy = false;
+            RefreshCommands();
             var request = (HttpWebRequest)asynchronousResult.AsyncState;
             using (var response = (HttpWebResponse)request.EndGetResponse(asynchronousResult))
             {

@@ -95,7 +95,7 @@ namespace ShareServer
                     var photo = ReadForm(request);
                     if (!facebookTokens.Contains(photo["access_token"]))
                     {
-                        Reply(response, 400, "application/json", "{\"error\":{\"message\":\"Malformed access token.\",\"type\":\"OAuthException\",\"code\":190}}");
+                        Reply(response, 400, "application/json", "{\"error\":{\"message\":\"Invalid OAuth access token.\",\"type\":\"OAuthException\",\"code\":190}}");
                         return;
                     }
                     Reply(response, 200, "application/json", "{\"id\":\"" + Keep("Facebook", photo["source"], Utf8(photo["message"])) + "\"}");
