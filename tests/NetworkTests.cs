@@ -71,6 +71,7 @@ namespace VallaVex.Social.Tests
             Environment.SetEnvironmentVariable("SHARE_SERVER", OtherServer);
             viewModel.UploadMessage = "signed in again";
             Program.Tap(viewModel.UploadCommand);
+            Assert.True(Shown("Upload successful."));
             Assert.True(Shown("The image was shared."));
             LastUpload(OtherFolder, out message);
             Assert.Equal("signed in again", message);
