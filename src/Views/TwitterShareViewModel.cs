@@ -350,30 +350,30 @@ namespace VallaVex.Social.Views
                         {
                             throw new Exception("Twitpic response format invalid.");
                         }
-                        string response1;
+                        string result;
                         if (rspElement.Attribute(XName.Get("status")) != null)
                         {
-                            response1 = rspElement.Attribute(XName.Get("status")).Value;
+                            result = rspElement.Attribute(XName.Get("status")).Value;
                         }
                         else
                         {
-                            response1 = rspElement.Attribute(XName.Get("stat")).Value;
+                            result = rspElement.Attribute(XName.Get("stat")).Value;
                         }
-                        if (response1.CompareTo("fail") == 0)
+                        if (result.CompareTo("fail") == 0)
                         {
                             foreach (var errElement in document.Descendants("err"))
                             {
-                                response1 = errElement.Attribute(XName.Get("msg")).Value;
+                                result = errElement.Attribute(XName.Get("msg")).Value;
                             }
                         }
-                        if (response1.Equals("ok"))
+                        if (result.Equals("ok"))
                         {
                             MessageService.ShowMessage("The image was uploaded to twitter.", "Upload Successful", MessageImportance.High);
                             ImageShareService.Complete();
                         }
                         else
                         {
-                            MessageService.ShowError(String.Format(SocialResources.Common_UnableToUploadImage_Format1, response1));
+                            MessageService.ShowError(String.Format(SocialResources.Common_UnableToUploadImage_Format1, result));
                         }
                     }
                 }
