@@ -48,8 +48,7 @@ namespace VallaVex.Social
         internal static string GetIsolatedStoragePath()
         {
             string uriString = ImageLocation.ToString();
-            string storagePath = uriString.Substring(uriString.IndexOf(@"/") + 1);
-            return storagePath;
+            return uriString.Substring(uriString.IndexOf(@"/") + 1);
         }
 
         internal static Stream GetImageStream()

@@ -181,8 +181,7 @@ namespace VallaVex.Social.Views
 
             IDictionary<string, object> data = new Dictionary<string, object>();
             data["access_token"] = facebookClient.AccessToken;
-            string userMessage = message;
-            data["message"] = userMessage;
+            data["message"] = message;
             var mediaObject = new FacebookMediaObject
             {
                 FileName = "SplashImage.jpg",
